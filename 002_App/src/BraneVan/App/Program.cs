@@ -18,7 +18,7 @@ internal sealed partial class MainWindow : HostWindow
 
     public MainWindow(string[] args)
     {
-        dataDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BraneVanTerminal","v2"); Directory.CreateDirectory(dataDirectory);
+        dataDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,Environment.SpecialFolderOption.Create),"BraneVanTerminal","v2"); Directory.CreateDirectory(dataDirectory);
         store=new WorkspaceStore(dataDirectory);trust=new HostKeyStore(dataDirectory);
         workspace=store.Load();initialized=true;
     }
