@@ -59,7 +59,7 @@ def read():
                 send({"nativeReply": message["id"], "value": value})
         elif message.get("type") == "response":
             events.put(("response", message["id"]))
-    events.put(("end", None))
+    os._exit(backend.wait())
 
 
 def wait(until, timeout=None):
@@ -68,8 +68,6 @@ def wait(until, timeout=None):
             kind, value = events.get(timeout=timeout)
         except queue.Empty:
             return
-        if kind == "end":
-            sys.exit(backend.wait())
         if kind == "response" and value == until:
             return
         if kind == "ask":

@@ -43,7 +43,7 @@ internal sealed partial class MainWindow
         string? Secret()
         {
             bool key=!string.IsNullOrEmpty(profile.KeyPath);
-            if(key)try{new PrivateKeyFile(profile.KeyPath).Dispose();return null;}catch(SshPassPhraseNullOrEmptyException){}
+            if(key)try{new PrivateKeyFile(profile.KeyPath!).Dispose();return null;}catch(SshPassPhraseNullOrEmptyException){}
             if((secret=CredentialStore.Get(profile)) is not null)return secret;
             asked=true;return secret=NativeDialogs.Secret(this,key?"Key passphrase":"Password",$"{profile.Username}@{profile.Host}:{profile.Port}",key)??throw new OperationCanceledException();
         }
