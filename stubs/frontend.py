@@ -14,17 +14,21 @@ here = os.path.dirname(os.path.abspath(__file__))
 command = sys.argv[1:] or ["dotnet", os.path.join(here, "..", "002_App", "bin", "Debug", "net10.0", "BraneVan.App.dll")]
 backend = subprocess.Popen(command, stdin=subprocess.PIPE, stdout=subprocess.PIPE, text=True, bufsize=1)
 events, keyring, clipboard, counter = queue.Queue(), {}, [""], [0]
+# The reader thread sends acks and native replies while the main thread sends requests.
+gate = threading.RLock()
 
 
 def send(value):
-    backend.stdin.write(json.dumps(value) + "\n")
-    backend.stdin.flush()
+    with gate:
+        backend.stdin.write(json.dumps(value) + "\n")
+        backend.stdin.flush()
 
 
 def request(action, data):
-    counter[0] += 1
-    send({"id": str(counter[0]), "action": action, "data": data})
-    return str(counter[0])
+    with gate:
+        counter[0] += 1
+        send({"id": str(counter[0]), "action": action, "data": data})
+        return str(counter[0])
 
 
 def native(message):
@@ -73,9 +77,7 @@ def wait(until, timeout=None):
         if kind == "ask":
             print("?", value["kind"], json.dumps(value["data"]), flush=True)
             answer = sys.stdin.readline().rstrip("\n")
-            if value["kind"] == "message":
-                answer = answer == "yes"
-            send({"nativeReply": value["id"], "value": answer or None})
+            send({"nativeReply": value["id"], "value": answer == "yes" if value["kind"] == "message" else answer or None})
 
 
 threading.Thread(target=read, daemon=True).start()
