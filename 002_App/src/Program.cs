@@ -58,7 +58,7 @@ static class Program
                 }
             });
             // Blocks the main thread for the process lifetime; the queue is never completed, so
-            // exit happens only through Environment.Exit or an exception.
+            // exit happens only through Environment.Exit.
             context.Run();
         }
         catch (Exception error)
@@ -94,12 +94,17 @@ sealed class EventLoop : SynchronizationContext
         // UI handlers stay ordered on the dispatcher but remain free to service queued callbacks.
         if (Environment.CurrentManagedThreadId == owner)
             while (!task.IsCompleted)
-                if (queue.TryTake(out var work, 25)) work.callback(work.state);
+                if (queue.TryTake(out var work, 25))
+                    try { work.callback(work.state); }
+                    catch (Exception error) { Console.Error.WriteLine(error.Message); }
         return task.GetAwaiter().GetResult();
     }
     public void Run()
     {
+        // A handler's exception is reported and the loop goes on, so it neither ends the process
+        // nor reaches Main's start-up catch.
         foreach (var work in queue.GetConsumingEnumerable())
-            work.callback(work.state);
+            try { work.callback(work.state); }
+            catch (Exception error) { Console.Error.WriteLine(error.Message); }
     }
 }
