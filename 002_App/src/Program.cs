@@ -94,17 +94,19 @@ sealed class EventLoop : SynchronizationContext
         // UI handlers stay ordered on the dispatcher but remain free to service queued callbacks.
         if (Environment.CurrentManagedThreadId == owner)
             while (!task.IsCompleted)
-                if (queue.TryTake(out var work, 25))
-                    try { work.callback(work.state); }
-                    catch (Exception error) { Console.Error.WriteLine(error.Message); }
+                if (queue.TryTake(out var work, 25)) Execute(work);
         return task.GetAwaiter().GetResult();
     }
     public void Run()
     {
-        // A handler's exception is reported and the loop goes on, so it neither ends the process
-        // nor reaches Main's start-up catch.
         foreach (var work in queue.GetConsumingEnumerable())
-            try { work.callback(work.state); }
-            catch (Exception error) { Console.Error.WriteLine(error.Message); }
+            Execute(work);
+    }
+    static void Execute((SendOrPostCallback callback, object? state) work)
+    {
+        // A handler's exception is reported and the loop goes on, so it neither aborts the handler
+        // waiting in Wait nor reaches Main's start-up catch.
+        try { work.callback(work.state); }
+        catch (Exception error) { Console.Error.WriteLine(error.Message); }
     }
 }
