@@ -11,7 +11,7 @@ Usage: python3 stubs/frontend.py [backend command...]
 import base64, json, os, queue, subprocess, sys, threading
 
 here = os.path.dirname(os.path.abspath(__file__))
-command = sys.argv[1:] or ["dotnet", os.path.join(here, "..", "002_App", "bin", "Debug", "net10.0", "BraneVan.App.dll")]
+command = sys.argv[1:] or ["dotnet", os.path.join(here, "..", "BraneVan.App", "bin", "Debug", "net10.0", "BraneVan.App.dll")]
 backend = subprocess.Popen(command, stdin=subprocess.PIPE, stdout=subprocess.PIPE, text=True, bufsize=1)
 events, keyring, clipboard, counter = queue.Queue(), {}, [""], [0]
 # The reader thread sends acks and native replies while the main thread sends requests.
