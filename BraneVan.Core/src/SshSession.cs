@@ -52,7 +52,7 @@ public sealed class SshSession : IDisposable
     /// Gives up waiting after timeout, with the default value, so a stalled server cannot hold up
     /// the caller.
     /// </summary>
-    public async Task<T?> RunUiOperationAsync<T>(Func<SshClient,T> operation,TimeSpan timeout){var task=Task.Run(()=>operation(client));return await Task.WhenAny(task,Task.Delay(timeout))==task?await task:default;}
+    public async Task<T?> RunWithTimeoutAsync<T>(Func<SshClient,T> operation,TimeSpan timeout){var task=Task.Run(()=>operation(client));return await Task.WhenAny(task,Task.Delay(timeout))==task?await task:default;}
 
     public Task<T> FilesAsync<T>(Func<SftpClient,T> operation,CancellationToken token)=>Task.Run(()=>operation(sftp??throw new InvalidOperationException("SFTP is unavailable.")),token);
     /// <summary>

@@ -29,7 +29,7 @@ internal sealed partial class MainWindow
         if(outputCredits.Remove(id,out var credits))credits.Dispose();
         // The disconnect is limited to three seconds so a stalled server cannot hold up closing
         // the session.
-        await session.RunUiOperationAsync(client=>{client.Disconnect();return true;},TimeSpan.FromSeconds(3));
+        await session.RunWithTimeoutAsync(client=>{client.Disconnect();return true;},TimeSpan.FromSeconds(3));
         session.Dispose();
     }
 
