@@ -33,11 +33,9 @@ static class Program
                         // dispatcher handler may be blocked in Wait for this very answer.
                         if (root.TryGetProperty("nativeReply", out JsonElement id))
                         {
-                            string requestId = id.GetString()!;
-                            JsonElement result = root.GetProperty("value");
                             // Clone detaches the value from the JsonDocument, which is disposed
                             // when this iteration ends.
-                            NativeHost.Resolve(requestId, result.Clone());
+                            NativeHost.Resolve(id.GetString()!, root.GetProperty("value").Clone());
                         }
                         else if (root.TryGetProperty("close", out _))
                             context.Post(_ => window.RequestClose(), null);
